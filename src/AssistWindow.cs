@@ -26,7 +26,7 @@ public partial class AssistWindow : Window
     {
         var query = Search.Text.Trim();
         // An empty query matches every entry, because Contains("") is true.
-        var shown = computers.Where(c => c.Name.Contains(query, System.StringComparison.OrdinalIgnoreCase) || c.Group.Contains(query, System.StringComparison.OrdinalIgnoreCase)).ToList();
+        var shown = computers.Where(c => c.Name.Contains(query, StringComparison.OrdinalIgnoreCase) || c.Group.Contains(query, StringComparison.OrdinalIgnoreCase)).ToList();
         Computers.ItemsSource = shown;
         Count.Text = $"{shown.Count} of {computers.Count} planning entries · No enrolled computers in this preview";
     }
@@ -41,8 +41,8 @@ public partial class AssistWindow : Window
             var item = AssistDirectory.Create(ComputerName.Text, GroupName.Text);
             // Create has already trimmed and defaulted the values. So "pc1" with a blank group
             // clashes with "PC1" in "My computers".
-            if (computers.Any(c => c.Name.Equals(item.Name, System.StringComparison.OrdinalIgnoreCase) && c.Group.Equals(item.Group, System.StringComparison.OrdinalIgnoreCase)))
-                throw new System.InvalidOperationException("That computer name already exists in this group.");
+            if (computers.Any(c => c.Name.Equals(item.Name, StringComparison.OrdinalIgnoreCase) && c.Group.Equals(item.Group, StringComparison.OrdinalIgnoreCase)))
+                throw new InvalidOperationException("That computer name already exists in this group.");
             // A new list is built and assigned only after Save succeeds, so memory keeps matching
             // the file when a save fails.
             var next = computers.Append(item).ToList();
@@ -51,7 +51,7 @@ public partial class AssistWindow : Window
             Render();
             Notice.Text = "Planning entry saved on this Windows account. No agent was installed or connection opened.";
         }
-        catch (System.Exception ex) when (ex is System.ArgumentException or System.InvalidOperationException)
+        catch (Exception ex) when (ex is ArgumentException or InvalidOperationException)
         {
             Notice.Text = ex.Message;
         }
