@@ -24,7 +24,7 @@ public static class TunnelControl
         catch { return "Tunnel service not running"; }
     }
 
-    public static async Task Request(string action, string token = null)
+    public static async Task Request(string action, string? token = null)
     {
         if (action is not ("connect" or "disconnect")) throw new ArgumentException("Invalid action");
         Directory.CreateDirectory(Folder);
